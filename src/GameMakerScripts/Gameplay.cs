@@ -12,6 +12,7 @@ public class Gameplay : MonoBehaviour {
 	public string[] tempData;
 	public static Gameplay master;
 	public LevelGen levelGen;
+	public string levelServerUrl = "https://levels.example/";
 	
 	public Text DebugLevelNumText;
 	public Text IntroText;
@@ -1387,7 +1388,7 @@ public class Gameplay : MonoBehaviour {
 		postForm.AddField("file", "file");
 		postForm.AddBinaryData( "file", levelFile, filename, "text/plain" );
 		
-		WWW w = new WWW("https://levels.example/upload.php", postForm);
+		WWW w = new WWW(levelServerUrl + "upload.php", postForm);
 		
 		print ("www created");
 		
@@ -1399,7 +1400,7 @@ public class Gameplay : MonoBehaviour {
 		else if (w.uploadProgress == 1f || w.isDone) {
 			yield return new WaitForSeconds(5);
 			
-			WWW w1 = new WWW("https://levels.example/randrate/" + filename);
+			WWW w1 = new WWW(levelServerUrl + "randrate/" + filename);
 			yield return w1;
 			
 			if (w1.error != null) {

@@ -30,6 +30,8 @@ public class LevelSelect : MonoBehaviour
     public GameObject borderCanvas;
     public Camera borderCam;
     public GameObject levelIconTextureGroup;
+    public string smtpHost = "smtp.gmail.com";
+    public int smtpPort = 587;
 
     [System.Serializable]
     public class cluster
@@ -495,8 +497,8 @@ public class LevelSelect : MonoBehaviour
             }
         });
 
-        System.Net.Mail.SmtpClient smtpServer = new System.Net.Mail.SmtpClient("smtp.gmail.com");
-        smtpServer.Port = 587;
+        System.Net.Mail.SmtpClient smtpServer = new System.Net.Mail.SmtpClient(smtpHost);
+        smtpServer.Port = smtpPort;
         smtpServer.EnableSsl = true;
         smtpServer.Send(mail);
         yield return null;

@@ -1,0 +1,4 @@
+public enum LevelSelectState
+{
+    Normal, Mail, Delete
+}
