@@ -526,9 +526,9 @@ public class Gameplay : MonoBehaviour {
 			undoBuffer.RemoveAt( undoBuffer.Count - 1 );
 			
             if ( randomLevelMode ) {
-                randRating.startOrder.RemoveRange( randRating.startOrder.Count - startCountSinceUndo.Last() - 1, startCountSinceUndo.Last() );
+                randRating.startOrder.RemoveRange( randRating.startOrder.Count - startCountSinceUndo.Last(), startCountSinceUndo.Last() );
                 startCountSinceUndo.RemoveAt( startCountSinceUndo.Count - 1 );
-                randRating.goalOrder.RemoveRange( randRating.goalOrder.Count - goalCountSinceUndo.Last() - 1, goalCountSinceUndo.Last() );
+                randRating.goalOrder.RemoveRange( randRating.goalOrder.Count - goalCountSinceUndo.Last(), goalCountSinceUndo.Last() );
                 goalCountSinceUndo.RemoveAt( goalCountSinceUndo.Count - 1 );
             }
             
@@ -1516,6 +1516,7 @@ public class Gameplay : MonoBehaviour {
 							}
 							
 							if ( goalCountSinceUndo.Count >= 1 ) { goalCountSinceUndo[goalCountSinceUndo.Count - 1] += 1; }
+							if ( randomLevelMode ) { randRating.goalOrder.Add( new RandRating.hexOrder { x = hex.x, y = hex.y, grouped = currentlySpreading, frameCount = Time.frameCount } ); }
 							
 							
 							hasTouchedSomething = true;
@@ -1725,7 +1726,7 @@ public class Gameplay : MonoBehaviour {
 					flurryParams.Add("Won", "True");
 					flurryParams.Add("Cluster", LevelSelect.master.currentCluster.ToString() );
 					flurryParams.Add("Level", currentClusterIndex.ToString() );
-					flurryParams.Add("LevelID", LevelSelect.AllClusters[LevelSelect.master.currentCluster].levelNumbers[currentClusterIndex].ToString() );
+					flurryParams.Add("LevelID", currentLevel.ToString() );
 					flurryParams.Add("Failure", string.Empty );
 					flurryParams.Add("TotalTaps", totalTaps.ToString() );
 					flurryParams.Add("TotalRestarts", totalRestartCount.ToString() );
@@ -1797,7 +1798,7 @@ public class Gameplay : MonoBehaviour {
 					flurryParams2.Add("Won", "False");
 					flurryParams2.Add("Cluster", LevelSelect.master.currentCluster.ToString() );
 					flurryParams2.Add("Level", currentClusterIndex.ToString() );
-					flurryParams2.Add("LevelID", LevelSelect.AllClusters[LevelSelect.master.currentCluster].levelNumbers[currentClusterIndex].ToString() );
+					flurryParams2.Add("LevelID", currentLevel.ToString() );
 					flurryParams2.Add("Failure", "NoTapsLeft" );
 					flurryParams2.Add("TotalTaps", totalTaps.ToString() );
 					flurryParams2.Add("TotalRestarts", totalRestartCount.ToString() );
@@ -1835,7 +1836,7 @@ public class Gameplay : MonoBehaviour {
 					flurryParams2.Add("Failure", "NoStartPointsLeft" );
 					flurryParams2.Add("Cluster", LevelSelect.master.currentCluster.ToString() );
 					flurryParams2.Add("Level", currentClusterIndex.ToString() );
-					flurryParams2.Add("LevelID", LevelSelect.AllClusters[LevelSelect.master.currentCluster].levelNumbers[currentClusterIndex].ToString() );
+					flurryParams2.Add("LevelID", currentLevel.ToString() );
 					flurryParams2.Add("TotalTaps", totalTaps.ToString() );
 					flurryParams2.Add("TotalRestarts", totalRestartCount.ToString() );
 					flurryParams2.Add("StarsLeft", starCount.count.ToString() );
@@ -1854,7 +1855,7 @@ public class Gameplay : MonoBehaviour {
 					flurryParams2.Add("Failure", "BadLevel" );
 					flurryParams2.Add("Cluster", LevelSelect.master.currentCluster.ToString() );
 					flurryParams2.Add("Level", currentClusterIndex.ToString() );
-					flurryParams2.Add("LevelID", LevelSelect.AllClusters[LevelSelect.master.currentCluster].levelNumbers[currentClusterIndex].ToString() );
+					flurryParams2.Add("LevelID", currentLevel.ToString() );
 					flurryParams2.Add("TotalTaps", totalTaps.ToString() );
 					flurryParams2.Add("TotalRestarts", totalRestartCount.ToString() );
 					flurryParams2.Add("StarsLeft", starCount.count.ToString() );
@@ -2275,6 +2276,7 @@ public class Gameplay : MonoBehaviour {
 		
 		if (curMode == gameMode.play) {
 			
+			FigureFamilyIdlePartners();
 			foreach(Touch touch in Input.touches) {
 				HandleTouch(touch.fingerId, touch.position, touch.phase);
 			}
