@@ -54,8 +54,6 @@ namespace UnityEngine
         internal bool isAsset;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] componentTypes)
         {
             this.name = name;
@@ -147,7 +145,6 @@ namespace UnityEngine
         [NonSerialized] public GameObject gameObject;
         public Transform transform { get { return gameObject.transform; } }
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         internal override void DestroyNow()
@@ -206,7 +203,7 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
         public Vector3 localEulerAngles;
 
-        public Transform parent { get { return parentValue; } set { SetParent(value); } }
+        public Transform parent { get { return parentValue; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
         public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }

@@ -151,7 +151,6 @@ namespace UnityEngine
         public static TextWriter console = Console.Error;
 
         public static void Log(object message) { console.WriteLine(message); }
-        public static void LogError(object message) { console.WriteLine("Error: " + message); }
         public static void LogException(Exception exception) { console.WriteLine("Exception: " + exception); }
     }
 }
