@@ -111,6 +111,7 @@ public class Scene
         Press("ResumeButton", pause, g.HandleUnPause, "RESUME");
         Press("RestartButton", pause, g.ResetCurrentLevel, "RETRY");
         Press("QuitToMenuButton", pause, g.InvokeLevelSelect, "LEVEL SELECT");
+        Press("EditLevelButton", pause, g.ToggleEditMode, "EDIT LEVEL");
         g.NewRandomLevelButton = Press("NewRandomLevelButton", pause, g.NewRandomLevel, "NEW RANDOM LEVEL");
         g.NewRandomLevelButton.gameObject.SetActive(false);
 

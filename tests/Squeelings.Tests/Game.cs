@@ -11,6 +11,7 @@ public static class Game
     public static Program Start(string saveFolder = null)
     {
         Debug.console = TextWriter.Null;
+        UnityEngine.Random.InitState(1); // runs repeat
         Screen.width = 1280;
         Screen.height = 720;
         saveFolder = saveFolder ?? Directory.CreateTempSubdirectory("squeelings").FullName;

@@ -48,7 +48,7 @@ public class PlayTests
     {
         Program game = PlayBoard(1, "Start", "Base", "Disabler");
         game.Run("tap 0 0", "wait 2.2");
-        Assert.StartsWith("y 0  x x", Board(game));
+        Assert.Matches("^y 0  [zx] [zx] ", Board(game)); // falling asleep or asleep
         game.Wait(3);
         Assert.Contains("[WonLevelCanvas]", game.Show());
     }
