@@ -528,8 +528,12 @@ public class Gameplay : MonoBehaviour {
             if ( randomLevelMode ) {
                 randRating.startOrder.RemoveRange( randRating.startOrder.Count - startCountSinceUndo.Last(), startCountSinceUndo.Last() );
                 startCountSinceUndo.RemoveAt( startCountSinceUndo.Count - 1 );
+                randRating.startOrder.RemoveRange( randRating.startOrder.Count - startCountSinceUndo.Last(), startCountSinceUndo.Last() );
+                startCountSinceUndo[startCountSinceUndo.Count - 1] = 0;
                 randRating.goalOrder.RemoveRange( randRating.goalOrder.Count - goalCountSinceUndo.Last(), goalCountSinceUndo.Last() );
                 goalCountSinceUndo.RemoveAt( goalCountSinceUndo.Count - 1 );
+                randRating.goalOrder.RemoveRange( randRating.goalOrder.Count - goalCountSinceUndo.Last(), goalCountSinceUndo.Last() );
+                goalCountSinceUndo[goalCountSinceUndo.Count - 1] = 0;
             }
             
 			BuildLevel ( undoBuffer[undoBuffer.Count - 1], false );

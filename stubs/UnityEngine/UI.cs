@@ -29,18 +29,28 @@ namespace UnityEngine.Events
         }
 
         public void RemoveAllListeners() { listeners.Clear(); }
+
+        /// <summary>Calls each listener; one that throws is logged and the others still run, as in Unity.</summary>
+        protected void Call(params object[] args)
+        {
+            foreach (Delegate call in listeners.ToList())
+            {
+                try { call.DynamicInvoke(args); }
+                catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+        }
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void Invoke() { foreach (UnityAction call in listeners.ToList()) call(); }
+        public void Invoke() { Call(); }
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in listeners.ToList()) call(arg0); }
+        public void Invoke(T0 arg0) { Call(arg0); }
     }
 }
 
