@@ -16,7 +16,6 @@ public class Scene
     public LevelSelect levelSelect;
     public Edit edit;
     public RectTransform scrollView, viewport;
-    Button debugPreviousCluster;
 
     /// <summary>Builds the scene on a fresh engine, saving under persistentPath, and wakes it as a loaded scene.</summary>
     public static Scene Build(string persistentPath)
@@ -166,7 +165,7 @@ public class Scene
         Press("ResetSaveButton", debug, g.ResetSave, "RESET SAVE");
         Press("CloseButton", debug, g.InvokeLevelSelect, "BACK");
         // the level-select arrow stops at LEAFY LESSONS; the developers reach CREATIVE CLEARING from here
-        debugPreviousCluster = Press("PreviousClusterButton", debug, null, "PREVIOUS CLUSTER");
+        Press("PreviousClusterButton", debug, l.PreviousCluster, "PREVIOUS CLUSTER");
 
         // level select
         g.LevelSelectCanvas = l.levelSelectCanvas = Canvas("LevelSelectCanvas");
@@ -183,7 +182,6 @@ public class Scene
         l.ClusterHeader = Label("ClusterHeader", select);
         l.TotalStarCount = Label("TotalStarCount", select);
         l.LockIcons = Ui("LockIcons", select, typeof(Image));
-        debugPreviousCluster.onClick.AddListener(l.PreviousCluster);
         l.previousClusterButton = Press("PreviousClusterButton", select, l.PreviousCluster, "<").gameObject;
         l.nextClusterButton = Press("NextClusterButton", select, l.NextCluster, ">").gameObject;
         g.RerollButton = Press("RerollButton", select, g.RerollRandomLevel, "RANDOM LEVEL");

@@ -56,8 +56,8 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.Advance();
-            List<MonoBehaviour> live = behaviours.Where(b => !b.destroyed).ToList();
-            behaviours = live.ToList();
+            behaviours.RemoveAll(b => b.destroyed);
+            List<MonoBehaviour> live = behaviours.ToList();
             foreach (MonoBehaviour mb in live)
                 if (Running(mb) && mb.awoken && !mb.started)
                 {
