@@ -43,7 +43,6 @@ namespace Spine
         public const float AnimationLength = 0.5f;
         public ExposedList<TrackEntry> Tracks = new ExposedList<TrackEntry>();
         public event TrackEntryDelegate Start;
-        public event TrackEntryDelegate Complete;
 
         public TrackEntry GetCurrent(int trackIndex) { return trackIndex < Tracks.Items.Length ? Tracks.Items[trackIndex] : null; }
 
@@ -75,7 +74,7 @@ namespace Spine
             }
             foreach ((TrackEntry entry, bool complete) in raised)
             {
-                if (complete) { entry.OnComplete(); Complete?.Invoke(entry); }
+                if (complete) entry.OnComplete();
                 else { entry.OnStart(); Start?.Invoke(entry); }
             }
         }
