@@ -128,13 +128,17 @@ public class Program
         return go.activeInHierarchy && (canvas == null || canvas.enabled);
     }
 
-    /// <summary>The button of level n in the cluster shown (each cluster's buttons stand two screen widths apart).</summary>
-    GameObject LevelButton(int levelNum)
+    /// <summary>The level buttons of the cluster shown (each cluster's buttons stand two screen widths apart).</summary>
+    IEnumerable<GameObject> ShownClusterButtons()
     {
         LevelSelect l = scene.levelSelect;
         float clusterWidth = 2 * scene.scrollView.rect.width;
-        GameObject button = l.allButtons.FirstOrDefault(b => b.GetComponent<LevelSelectButton>().LevelNum == levelNum && b.transform.parent == l.levelSelectContent
-            && (int)Math.Floor(b.transform.localPosition.x / clusterWidth) == l.currentCluster);
+        return l.allButtons.Where(b => b.transform.parent == l.levelSelectContent && (int)Math.Floor(b.transform.localPosition.x / clusterWidth) == l.currentCluster);
+    }
+
+    GameObject LevelButton(int levelNum)
+    {
+        GameObject button = ShownClusterButtons().FirstOrDefault(b => b.GetComponent<LevelSelectButton>().LevelNum == levelNum);
         if (button == null || !Shown(button)) throw new InvalidOperationException("no level " + levelNum + " shown");
         return button;
     }
@@ -207,10 +211,8 @@ public class Program
 
     void ShowLevels(StringBuilder screen)
     {
-        LevelSelect l = scene.levelSelect;
-        if (l.currentCluster == 0) screen.AppendLine("  <NewLevelButton> NEW LEVEL");
-        float clusterWidth = 2 * scene.scrollView.rect.width;
-        foreach (GameObject button in l.allButtons.Where(b => b.transform.parent == l.levelSelectContent && (int)Math.Floor(b.transform.localPosition.x / clusterWidth) == l.currentCluster))
+        if (scene.levelSelect.currentCluster == 0) screen.AppendLine("  <NewLevelButton> NEW LEVEL");
+        foreach (GameObject button in ShownClusterButtons())
         {
             Transform t = button.transform;
             string name = t.Find("LevelNameText").GetComponent<Text>().text;
