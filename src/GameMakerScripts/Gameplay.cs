@@ -354,7 +354,7 @@ public class Gameplay : MonoBehaviour {
 		
 		LevelSelectCanvas.enabled = false;
 		
-		DebugCoinsText.text = PlayerPrefs.GetInt("TotalStars").ToString();
+		DebugCoinsText.text = PlayerPrefs.GetInt("TotalCoins").ToString();
 		DebugMenuCanvas.gameObject.SetActive( true );
 	}
 	
@@ -368,6 +368,7 @@ public class Gameplay : MonoBehaviour {
 		PlayerPrefs.Save();
 		
 		totalStars = 0;
+		totalCoins = 0;
 		
 		UpdateDebugCoinCount();
 	}
@@ -375,7 +376,7 @@ public class Gameplay : MonoBehaviour {
 	public void ClearBoard() {
 		
 		curTimeScale = 1f;
-		AkSoundEngine.SetState("Speed", "Slowmo");
+		AkSoundEngine.SetState("Speed", "Normal");
 		
 		retractionsSinceGoal = 0;
 		
@@ -1704,7 +1705,7 @@ public class Gameplay : MonoBehaviour {
 						}
 						else {
 							string wonHugCountText = "Great job!";
-							if (totalTaps < threeStarTaps - 1) {
+							if (totalTaps > threeStarTaps + 1) {
 								wonHugCountText = "Good job!";
 							}
 							
@@ -1903,7 +1904,7 @@ public class Gameplay : MonoBehaviour {
 			if ( hex.familyIdlePartner == null ) {
 				Shuffle( hex.neighbors );
 				hex.neighbors.ForEach( delegate (Hex neighborHex) {
-					if ( neighborHex.type == HexType.Grouped && neighborHex.familyIdlePartner == null ) {
+					if ( neighborHex.type == HexType.Grouped && neighborHex.familyIdlePartner == null && hex.familyIdlePartner == null ) {
 						hex.familyIdlePartner = neighborHex;
 						neighborHex.familyIdlePartner = hex;
 					}
@@ -2220,12 +2221,12 @@ public class Gameplay : MonoBehaviour {
 		if ( !di.Exists ) { di.Create(); }
 		
 		int tempCounter = 1;
-		TextAsset bindata = (TextAsset) Resources.Load("levels" + Path.DirectorySeparatorChar + "level" + 1);
+		TextAsset bindata = (TextAsset) Resources.Load("levels/level" + 1);
 		while ( bindata != null ) {
 			System.IO.File.WriteAllText( levelFolder + "level" + tempCounter + ".lvl", bindata.ToString() );
 			
 			tempCounter++;
-			bindata = (TextAsset) Resources.Load("levels"  + Path.DirectorySeparatorChar + "level" + tempCounter);
+			bindata = (TextAsset) Resources.Load("levels/level" + tempCounter);
 		}
 	}
 	

@@ -153,6 +153,14 @@ public class EditorTests
         using MemoryStream content = new MemoryStream();
         attachment.Content.DecodeTo(content);
         Assert.Equal(File.ReadAllBytes(UserFolder + "level2.lvl"), content.ToArray());
+
+        Servers.MailServer down = new Servers.MailServer(mailFolder); // a mail server that has stopped
+        down.Dispose();
+        game.scene.levelSelect.smtpPort = down.Port;
+        game.Run("click MailButton", "toggle 1", "click ConfirmButton", "wait 1.5");
+        screen = game.Run("show");
+        Assert.DoesNotContain("[LoadingCanvas]", screen);
+        Assert.DoesNotContain("<ConfirmButton>", screen);
     }
 
     [Fact]

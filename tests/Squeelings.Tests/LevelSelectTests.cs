@@ -122,7 +122,7 @@ public class LevelSelectTests
     {
         Program game = Game.Start();
         game.Run("level 343", "tap 0 0", "tap 0 0", "wait 3", "click WonLevelCanvas/Panel/LeftButton", "click DebugButton");
-        Assert.Contains("DebugCoinsText: 3", game.Show());
+        Assert.Contains("DebugCoinsText: 1", game.Show()); // coins, not stars
         game.Run("click AddCoinsButton");
         Assert.Equal(101, PlayerPrefs.GetInt("TotalCoins"));
         game.Run("click RemoveCoinsButton", "click RemoveCoinsButton");

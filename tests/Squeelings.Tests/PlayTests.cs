@@ -41,6 +41,11 @@ public class PlayTests
         Assert.StartsWith("y 0  o G S", Board(game));
         game.Run("tap 2 0", "wait 4");
         Assert.Contains("Great job!", game.Show());
+
+        Hex hex = game.scene.gameplay.hexes[1, 0];
+        hex.TransitionToType(HexType.Shielded); // a change with no animation of its own goes straight to the idle
+        Assert.Equal(HexType.Shielded, hex.type);
+        Assert.StartsWith("shieldedIdle", hex.GetComponent<SkeletonAnimation>().state.GetCurrent(0).Animation.Name);
     }
 
     [Fact]

@@ -6,8 +6,8 @@ using Xunit;
 
 public class RandomLevelTests
 {
-    // Random.InitState(15) before RANDOM LEVEL: won in 3 hugs; after it, NEXT gives a level lost in 3.
-    const int WinningState = 15;
+    // Random.InitState(8) before RANDOM LEVEL: won in 3 hugs; after it, NEXT gives a level lost in 3.
+    const int WinningState = 8;
 
     static Program Reroll()
     {

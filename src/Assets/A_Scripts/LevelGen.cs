@@ -451,7 +451,7 @@ public class LevelGen : MonoBehaviour {
 				amountFilled++;
 			}
 		} else {
-			amountFilled++;
+			amountFilled += 3;
 		}
 
 		if (j > 0) {
@@ -495,7 +495,7 @@ public class LevelGen : MonoBehaviour {
 				amountFilled++;
 			}
 		} else {
-			amountFilled++;
+			amountFilled += 3;
 		}
 
 		return amountFilled;

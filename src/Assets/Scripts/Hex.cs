@@ -301,6 +301,8 @@ public class Hex : MonoBehaviour
         }
         else // others
         {
+            JumpToType(newType); // no hand-coded transition: straight to the new type's idle
+            return;
         }
 
 
@@ -405,7 +407,7 @@ public class Hex : MonoBehaviour
         {
             idleToPlay = disablerIdle;
         }
-        else if ((type == HexType.Goal) && (!recentlyUnshielded))
+        else if ((type == HexType.Goal || type == HexType.Unshielded) && (!recentlyUnshielded))
         {
             if (rand < 0.01f)
             {

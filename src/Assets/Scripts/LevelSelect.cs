@@ -500,7 +500,18 @@ public class LevelSelect : MonoBehaviour
         System.Net.Mail.SmtpClient smtpServer = new System.Net.Mail.SmtpClient(smtpHost);
         smtpServer.Port = smtpPort;
         smtpServer.EnableSsl = true;
-        smtpServer.Send(mail);
+        try
+        {
+            smtpServer.Send(mail);
+        }
+        catch (System.Exception e)
+        {
+            Debug.LogException(e); // a failed send still ends the loading below
+        }
+        finally
+        {
+            mail.Dispose(); // closes the attached level files
+        }
         yield return null;
 
         // Done emailing, let's pop back to level-edit.
@@ -800,8 +811,8 @@ public class LevelSelect : MonoBehaviour
             }
         }
         
-        topBorder.GetComponent<RectTransform>().rect.Set(0, 0, Screen.width, Screen.height);
-        botBorder.GetComponent<RectTransform>().rect.Set(0, 0, Screen.width, Screen.height);
+        topBorder.GetComponent<RectTransform>().sizeDelta = new Vector2(Screen.width, Screen.height);
+        botBorder.GetComponent<RectTransform>().sizeDelta = new Vector2(Screen.width, Screen.height);
 
         topBorder.transform.localPosition = new Vector3(windowWidth - borderX, minY + (topBorder.GetComponent<RectTransform>().rect.height / 2) + borderY);
         botBorder.transform.localPosition = new Vector3(windowWidth - borderX, maxY - (botBorder.GetComponent<RectTransform>().rect.height / 2) + borderY);
