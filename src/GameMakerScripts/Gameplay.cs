@@ -182,7 +182,7 @@ public class Gameplay : MonoBehaviour {
 		
 		// build hexpool
 		for (uint i = 0; i < MAX_POOL_SIZE; i++) {
-			GameObject newGO = (GameObject)Instantiate(HexPrefab);
+			GameObject newGO = Instantiate(HexPrefab);
 			hexPool.Add( newGO.GetComponent<Hex>() );
 			newGO.SetActive(false);
 		}
@@ -216,11 +216,11 @@ public class Gameplay : MonoBehaviour {
     public GameObject SpawnHex() {
     
 		// see if any hexes in the pool are currently unused
-		for (uint i = 0; i < MAX_POOL_SIZE; i++) {
-			if ( hexPool[(int)i].aliveInPool == false ) {
-				hexPool[(int)i].aliveInPool = true;
-				hexPool[(int)i].gameObject.SetActive( true );
-				return hexPool[(int)i].gameObject;
+		for (int i = 0; i < MAX_POOL_SIZE; i++) {
+			if ( hexPool[i].aliveInPool == false ) {
+				hexPool[i].aliveInPool = true;
+				hexPool[i].gameObject.SetActive( true );
+				return hexPool[i].gameObject;
 			}
 		}
 		
@@ -1058,7 +1058,7 @@ public class Gameplay : MonoBehaviour {
 	GameObject spawnParticle(GameObject particleToSpawn)
 	{
 		
-		GameObject go = (GameObject) Object.Instantiate(particleToSpawn);
+		GameObject go = Object.Instantiate(particleToSpawn);
 		go.transform.position = new Vector3(0, go.transform.position.y, 0);
 		go.SetActive(true);
 		

@@ -95,7 +95,7 @@ public class LevelGen : MonoBehaviour {
 			}
 		}
 
-		return ((float)amountFilled) / ((float)(x * y));
+		return ((float)amountFilled) / (x * y);
 	}
 
 	public void MakeMoreInteresting(SkeletonSpace[,] skeleton, int x, int y) {
@@ -293,7 +293,7 @@ public class LevelGen : MonoBehaviour {
 				}
 
 				float floatX = cellX / (x + 0.5f);
-				float floatY = ((float)j) / ((float)y);
+				float floatY = ((float)j) / y;
 
 				int pixelX = (int)(floatX * texture.width);
 				int pixelY = (int)(floatY * texture.height);
