@@ -1744,7 +1744,7 @@ public class Gameplay : MonoBehaviour {
 						WonLevelCanvas.transform.Find("Panel").transform.Find("RightButton").gameObject.SetActive(false);
 						
 						GameObject[] starIcons = GetStarIcons();
-						for (int i = 0; i < 5; i++) {
+						for (int i = 0; i < starIcons.Length; i++) {
 							starIcons[i].SetActive(false);
 						}
 						
@@ -1931,7 +1931,7 @@ public class Gameplay : MonoBehaviour {
 		WonLevelCanvas.transform.Find("Panel").transform.Find("LeftButton").gameObject.SetActive(true);
 		WonLevelCanvas.transform.Find("Panel").transform.Find("RightButton").gameObject.SetActive(true);
 		
-		for (int i = 0; i < 5; i++) {
+		for (int i = 0; i < starIcons.Length; i++) {
 			starIcons[i].SetActive(false);
 		}
 		

@@ -380,7 +380,7 @@ public class LevelSelect : MonoBehaviour
                     curButton++;
                 }
 
-                levelButton.transform.localPosition = new Vector3(topRowLeftButtonPos + curPosition + (windowWidth * clusterIndex * 2) + (buttonWidth * 2 / 5), xPosition - fieldHeight * (curRow + 1));
+                levelButton.transform.localPosition = new Vector3(topRowLeftButtonPos + curPosition + (windowWidth * clusterIndex * clusterSpace) + (buttonWidth * 2 / 5), xPosition - fieldHeight * (curRow + 1));
             }
         }
         UpdateScreenText();
@@ -669,7 +669,7 @@ public class LevelSelect : MonoBehaviour
 
     public void UpdateScrollSize(int numElements)
     {
-        float contentDimY = numElements * 1f * (buttonPrefab.GetComponent<RectTransform>().rect.height + buttonPrefab.transform.Find("LevelNameText").GetComponent<RectTransform>().rect.height) * 1f * buttonPrefab.GetComponent<RectTransform>().localScale.y;
+        float contentDimY = numElements * heightScalerPerButton * (buttonPrefab.GetComponent<RectTransform>().rect.height + buttonPrefab.transform.Find("LevelNameText").GetComponent<RectTransform>().rect.height) * buttonPrefab.GetComponent<RectTransform>().localScale.y;
         levelSelectContent.sizeDelta = new Vector2(0, contentDimY);
 
         contentDimY *= 2;
