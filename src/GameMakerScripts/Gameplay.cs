@@ -1027,7 +1027,6 @@ public class Gameplay : MonoBehaviour {
 			editorMode = false;
 			curMode = gameMode.play;
 			
-			tempData = new string[ Edit.master.GenerateSaveData().Length ];
 			tempData = Edit.master.GenerateSaveData();
 			
 			BuildLevel( tempData, false );

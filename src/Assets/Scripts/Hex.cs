@@ -316,8 +316,7 @@ public class Hex : MonoBehaviour
     private void onStartRandomizeTime(TrackEntry trackEntry)
     {
         trackEntry.Start -= onStartRandomizeTime;
-        float value = UnityEngine.Random.Range(0f, trackEntry.Animation.Duration);
-        trackEntry.TrackTime = value;
+        trackEntry.TrackTime = UnityEngine.Random.Range(0f, trackEntry.Animation.Duration);
     }
 
     // when we jump to a new Type

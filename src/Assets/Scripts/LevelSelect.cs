@@ -749,11 +749,7 @@ public class LevelSelect : MonoBehaviour
             for (int i = 0; i < 2; i++)
             {
                 int invertClusterBGPosition = 1; // neg when i%2 == 1
-                GameObject thisPiece;
-
-                thisPiece = borderSide;
-
-                GameObject newPiece = Instantiate(thisPiece);
+                GameObject newPiece = Instantiate(borderSide);
                 newPiece.transform.SetParent(borderCanvas.gameObject.transform);
                 newPiece.transform.localScale = new Vector3(0.25f, 0.25f, 0.25f);
                 if (firstSidePass)
@@ -782,11 +778,7 @@ public class LevelSelect : MonoBehaviour
             for (int i = 0; i < 2; i++)
             {
                 float basePosition = minY;
-                GameObject thisPrefab;
-
-                thisPrefab = borderSide;
-
-                GameObject newPiece = Instantiate(thisPrefab);
+                GameObject newPiece = Instantiate(borderSide);
                 newPiece.transform.SetParent(borderCanvas.gameObject.transform);
                 newPiece.transform.localScale = new Vector3(0.25f, 0.25f, 0.25f);
                 if (firstSidePass)
