@@ -284,7 +284,7 @@ public class LevelSelect : MonoBehaviour
             windowWidth = levelSelectContent.gameObject.transform.parent.parent.GetComponent<RectTransform>().rect.width;
 
             float topRowLeftButtonPos = (windowWidth - (fieldDims[0] * buttonWidth)) / 2 + buttonWidth / 8; // where first button starts
-            float xPosition = Screen.height * -0.03f;
+            float yPosition = Screen.height * -0.03f;
             float curPosition = 0;
             int curRow = 0;
             int curButton = 0;
@@ -292,7 +292,7 @@ public class LevelSelect : MonoBehaviour
             if (clusterIndex == 0)
             { // This cluster is for user-built levels...
                 // position our quick-swipe Landing button - no need to create a new one, it's set locally
-                newLevelButtonGroup.transform.localPosition = new Vector3(windowWidth / 2, xPosition - fieldHeight * (curRow + 1));
+                newLevelButtonGroup.transform.localPosition = new Vector3(windowWidth / 2, yPosition - fieldHeight * (curRow + 1));
                 newLevelButtonGroup.GetComponentInChildren<Button>().GetComponentInChildren<Text>().raycastTarget = false;
                 curRow = 1; // start the other levels on the next line
             } // end of clusterIndex == 0 if clause.
@@ -380,7 +380,7 @@ public class LevelSelect : MonoBehaviour
                     curButton++;
                 }
 
-                levelButton.transform.localPosition = new Vector3(topRowLeftButtonPos + curPosition + (windowWidth * clusterIndex * clusterSpace) + (buttonWidth * 2 / 5), xPosition - fieldHeight * (curRow + 1));
+                levelButton.transform.localPosition = new Vector3(topRowLeftButtonPos + curPosition + (windowWidth * clusterIndex * clusterSpace) + (buttonWidth * 2 / 5), yPosition - fieldHeight * (curRow + 1));
             }
         }
         UpdateScreenText();
@@ -419,11 +419,11 @@ public class LevelSelect : MonoBehaviour
             curState = LevelSelectState.Normal;
     }
 
-    public void ShowToggleButtons(bool isVisisble)
+    public void ShowToggleButtons(bool isVisible)
     {
         allButtons.ForEach((GameObject levelButton) =>
         {
-            levelButton.transform.Find("Toggle").gameObject.SetActive(isVisisble);
+            levelButton.transform.Find("Toggle").gameObject.SetActive(isVisible);
             if (curState == LevelSelectState.Mail)
             {
                 levelButton.transform.Find("Toggle").transform.Find("Background").transform.Find("Checkmark").GetComponent<Image>().color = Color.green;
