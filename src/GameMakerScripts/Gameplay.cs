@@ -1573,9 +1573,9 @@ public class Gameplay : MonoBehaviour {
 	private void CheckVictoryAndFailureConditions() {
 		
 		if ( !won && !lost ) {
-			bool isAnyRetract = true;
-			bool isAnySpreadOrRetract = true;
-			bool isAnyGoalStart = true;
+			bool isNothingMoving = true;
+			bool isAllCheered = true;
+			bool isNoStartLeft = true;
 			bool needsToFail = true;
 			
 			bool isAnySpreadLeft = false;
@@ -1584,17 +1584,17 @@ public class Gameplay : MonoBehaviour {
 			foreach(Hex hex in hexes) {
 				if (hex != null) {
 					if ( (hex.type == HexType.Retract || hex.type == HexType.Spread || hex.nextType == HexType.Spread || hex.type == HexType.Disable ) ) {
-						isAnyRetract = false;
+						isNothingMoving = false;
 					}                
 				}
                 if (hex != null) {
 					if (hex.type == HexType.Retract || hex.type == HexType.Goal || hex.type == HexType.Disable || hex.type == HexType.Shielded || hex.type == HexType.Unshielded || levelHadGoal == false) {
-						isAnySpreadOrRetract = false;
+						isAllCheered = false;
 					}                
 				}
                 
 				if (hex != null && hex.type == HexType.Start) {
-					isAnyGoalStart = false;
+					isNoStartLeft = false;
 				}
 				
 				if (hex != null) {
@@ -1619,7 +1619,7 @@ public class Gameplay : MonoBehaviour {
 				AkSoundEngine.ExecuteActionOnEvent("Happiness_Retracting", AkActionOnEventType.AkActionOnEventType_Stop);
 			}
             
-			if (isAnyRetract || (needsToFail && !isAnyRetractOrDisablers) || tutorialHack_GDC ) {
+			if (isNothingMoving || (needsToFail && !isAnyRetractOrDisablers) || tutorialHack_GDC ) {
 				// last step didn't cause your death - add undo to you can go back a step and fix it
 				if ( !addedUndoStep ) {
 					AddUndoStep();
@@ -1635,12 +1635,12 @@ public class Gameplay : MonoBehaviour {
 						tutorialHack_GDC = false;
 					}
 					
-					isAnySpreadOrRetract = true;
+					isAllCheered = true;
 					inVictorySequence = true;
 				}
 				
-				if ( isAnySpreadOrRetract && !inVictorySequence) {
-					isAnySpreadOrRetract = false;
+				if ( isAllCheered && !inVictorySequence) {
+					isAllCheered = false;
 					inVictorySequence = true;
 					
 					victoryTickTimer = 0;
@@ -1652,7 +1652,7 @@ public class Gameplay : MonoBehaviour {
 				}
 				
 				bool isThreeStars = totalTaps <= threeStarTaps && !(PlayerPrefs.GetInt("Level" + currentLevel + "Stars") == 3);
-				if ( (isAnySpreadOrRetract && inVictorySequence) || won) {
+				if ( (isAllCheered && inVictorySequence) || won) {
 					// GIVE PLAYER A STAR
 					won = true;
 					inVictorySequence = false;
@@ -1779,7 +1779,7 @@ public class Gameplay : MonoBehaviour {
 					}
 					
 				}
-				else if (starCount.count == 0 && !isAnySpreadOrRetract) {
+				else if (starCount.count == 0 && !isAllCheered) {
 					lost = true;
 					
 					LostLevelCanvas.transform.Find("Panel").transform.Find("RightButton").gameObject.SetActive( LevelSelect.master.currentCluster != 1 || (currentLevel == 342 || currentLevel == 337) );
@@ -1811,7 +1811,7 @@ public class Gameplay : MonoBehaviour {
 					
 					PlayEndMusic("Fail");
 				}
-				else if (isAnyGoalStart && !inVictorySequence) {
+				else if (isNoStartLeft && !inVictorySequence) {
 					lost = true;
 					LostLevelText.text = "No more huggable squeelings!";
 
@@ -1870,7 +1870,7 @@ public class Gameplay : MonoBehaviour {
 				}
 				
 				if (currentlySpreading) {
-					if (!isAnySpreadOrRetract || isAnyGoalStart) {
+					if (!isAllCheered || isNoStartLeft) {
 						currentlySpreading = false;
 						FigureStarsAndTaps();
 					}
@@ -1960,15 +1960,15 @@ public class Gameplay : MonoBehaviour {
 		case TouchPhase.Began:
 			RaycastHit hit;
 			if ( Physics.Raycast(ray, out hit) ) {
-				Hex hitGO = hit.collider.gameObject.GetComponent<Hex>();			
+				Hex hitHex = hit.collider.gameObject.GetComponent<Hex>();			
 				
-				if ( hitGO != null ) {
-					if ( hitGO.type == HexType.Start && !hitGO.inTransition && hitGO.isObfuscated == false ) {
+				if ( hitHex != null ) {
+					if ( hitHex.type == HexType.Start && !hitHex.inTransition && hitHex.isObfuscated == false ) {
 						
 						if ( randomLevelMode ) {
 							RandRating.hexOrder hexOrder;
-							hexOrder.x = hitGO.x;
-							hexOrder.y = hitGO.y;
+							hexOrder.x = hitHex.x;
+							hexOrder.y = hitHex.y;
 							hexOrder.grouped = currentlySpreading;
 							hexOrder.frameCount = Time.frameCount;
 							randRating.startOrder.Add(hexOrder);
@@ -1979,7 +1979,7 @@ public class Gameplay : MonoBehaviour {
 							retractTickTimer = retractTickLength;
 						}
 						
-						hitGO.TransitionToType( HexType.Spread );
+						hitHex.TransitionToType( HexType.Spread );
 						
 						if ( currentLevel == 1 && currentClusterIndex == 0 && LevelSelect.master.currentCluster == 1 ) {
 							StartCoroutine("FirstLevelTutorialDelay");
