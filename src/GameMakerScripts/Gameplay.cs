@@ -181,7 +181,7 @@ public class Gameplay : MonoBehaviour {
 		}
 		
 		// build hexpool
-		for (uint i = 0; i < MAX_POOL_SIZE; i++) {
+		for (int i = 0; i < MAX_POOL_SIZE; i++) {
 			GameObject newGO = Instantiate(HexPrefab);
 			hexPool.Add( newGO.GetComponent<Hex>() );
 			newGO.SetActive(false);
